@@ -114,7 +114,7 @@ public class SettingsWindow : Form
         outerPanel.Controls.Add(lblRoot);
         // The folder path is passed on exactly as typed. Nothing checks that it exists or that it
         // is not empty.
-        txtAntaresVisionRootFolder = new TextBox { Top = yRight - 3, Left = 850, Width = 330, BackColor = PanelBG, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle, Text = parent.AntaresVisionRootFolder };
+        txtAntaresVisionRootFolder = new TextBox { Top = yRight - 3, Left = 850, Width = 330, BackColor = PanelBG, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle, Text = parent.ObvobexVisionRootFolder };
         outerPanel.Controls.Add(txtAntaresVisionRootFolder);
         yRight += 45;
 

@@ -133,12 +133,7 @@ public class SyvaTix : Form {
         
         if (File.Exists(bulbPath)) {
             try {
-                BitmapSource bulbSource = LoadWebP(bulbPath);
-                iconWorking = CreateIconFromBitmapSource(bulbSource, System.Windows.Media.Color.FromRgb(0, 255, 0));   // Working: Green
-                iconIdle    = CreateIconFromBitmapSource(bulbSource, System.Windows.Media.Color.FromRgb(255, 204, 0)); // Idle: Yellow
-                iconAlert   = CreateIconFromBitmapSource(bulbSource, System.Windows.Media.Color.FromRgb(255, 51, 0));  // Error: Red
-                iconOrange  = CreateIconFromBitmapSource(bulbSource, System.Windows.Media.Color.FromRgb(255, 128, 0)); // Low: Orange
-                iconCyan    = CreateIconFromBitmapSource(bulbSource, System.Windows.Media.Color.FromRgb(0, 255, 255)); // High: Cyan
+                LoadWebPIcons(bulbPath);
             } catch {
                 // One failed recolor discards every WebP icon, so the set falls back to drawn
                 // circles as a whole rather than mixing styles.
@@ -724,6 +719,19 @@ public class SyvaTix : Form {
             if (ts.TotalHours >= 1) return (int)ts.TotalHours + "h";
             return ts.Minutes + "m";
         } catch { return ""; }
+    }
+
+    /// <summary>
+    /// Kept apart from the constructor so that where WPF is missing only this call fails, inside
+    /// the constructor's try, and the drawn circles are used.
+    /// </summary>
+    private void LoadWebPIcons(string bulbPath) {
+        BitmapSource bulbSource = LoadWebP(bulbPath);
+        iconWorking = CreateIconFromBitmapSource(bulbSource, System.Windows.Media.Color.FromRgb(0, 255, 0));   // Working: Green
+        iconIdle    = CreateIconFromBitmapSource(bulbSource, System.Windows.Media.Color.FromRgb(255, 204, 0)); // Idle: Yellow
+        iconAlert   = CreateIconFromBitmapSource(bulbSource, System.Windows.Media.Color.FromRgb(255, 51, 0));  // Error: Red
+        iconOrange  = CreateIconFromBitmapSource(bulbSource, System.Windows.Media.Color.FromRgb(255, 128, 0)); // Low: Orange
+        iconCyan    = CreateIconFromBitmapSource(bulbSource, System.Windows.Media.Color.FromRgb(0, 255, 255)); // High: Cyan
     }
 
     private BitmapSource LoadWebP(string path) {
