@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using Xunit;
+
+public class StartTests : TrayTest
+{
+    [Fact]
+    public void TrayStartsAndLogsItsStart()
+    {
+        WriteState("{\"status\":\"Idle\"}");
+        string log = CommLogPath(NewTray());
+        // Another tray is built only to learn the log path; the line must be the one just written.
+        long before = new FileInfo(log).Length;
+        NewTray();
+        string added;
+        using (var fs = File.OpenRead(log))
+        {
+            fs.Seek(before, SeekOrigin.Begin);
+            added = new StreamReader(fs).ReadToEnd();
+        }
+        Assert.Contains("[Tray] Tray initialized. Config: ConsoleServer=False, Log=Normal", added);
+    }
+
+    [Fact]
+    public void VersionFlagsPrintTheVersionAndStartNoTray()
+    {
+        TextWriter console = Console.Out;
+        try
+        {
+            foreach (string flag in new[] { "--version", "-v" })
+            {
+                var output = new StringWriter();
+                Console.SetOut(output);
+                // A started tray would block here in Application.Run.
+                SyvaTix.Main(new[] { flag });
+                Assert.Equal("0.45.07" + Environment.NewLine, output.ToString());
+            }
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+    }
+}
