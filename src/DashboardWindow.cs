@@ -91,12 +91,9 @@ public class DashboardWindow : Form
             if (state == null) return;
 
             var list = new List<string[]>();
-            object[] items = state.ContainsKey("workspaces") ? state["workspaces"] as object[] : null;
-            if (items == null && state.ContainsKey("workspaces") && state["workspaces"] is ArrayList)
-            {
-                items = ((ArrayList)state["workspaces"]).ToArray();
-            }
-            foreach (object wsObj in items ?? new object[0])
+            object raw = state.ContainsKey("workspaces") ? state["workspaces"] : null;
+            object[] items = raw as object[] ?? (raw is ArrayList ? ((ArrayList)raw).ToArray() : new object[0]);
+            foreach (object wsObj in items)
             {
                 var ws = wsObj as Dictionary<string, object>;
                 if (ws == null) continue;
