@@ -1290,7 +1290,7 @@ public class SyvaTix : Form {
                 if (Test-Path $RegistryPath) {
                     try {
                         $Raw = Get-Content $RegistryPath -Raw
-                        $List = if ([string]::IsNullOrWhiteSpace($Raw)) { @() } else { $Raw | ConvertFrom-Json }
+                        [array]$List = if ([string]::IsNullOrWhiteSpace($Raw)) { @() } else { $Raw | ConvertFrom-Json }
                         $Existing = $List | Where-Object { $_.identifier.id -eq ""obvobex.obvobex-bridge"" }
                         if ($Existing) {
                             $Existing.version = $ExtVersion
@@ -1306,7 +1306,7 @@ public class SyvaTix : Form {
                             }
                             $List += $Entry
                         }
-                        $List | ConvertTo-Json -Depth 10 -Compress | Set-Content $RegistryPath -Encoding UTF8
+                        ConvertTo-Json -InputObject $List -Depth 10 -Compress | Set-Content $RegistryPath -Encoding UTF8
                     } catch {}
                 }
                 $count++

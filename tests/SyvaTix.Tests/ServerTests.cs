@@ -63,10 +63,14 @@ public class ServerTests : TrayTest
         string home = Path.Combine(Path.GetTempPath(), App + "_home");
         string source = Path.Combine(home, ".obvobex", "extension");
         string extensions = Path.Combine(home, ".antigravity", "extensions");
+        // A second IDE folder whose registry is empty: the reload must leave it a one-element array.
+        string emptyExtensions = Path.Combine(home, "appdata", "Antigravity", "extensions");
         Directory.CreateDirectory(source);
         Directory.CreateDirectory(extensions);
+        Directory.CreateDirectory(emptyExtensions);
         File.WriteAllText(Path.Combine(source, "package.json"), "{\"name\":\"bridge\",\"version\":\"9.8.7\"}");
-        File.WriteAllText(Path.Combine(extensions, "extensions.json"), "");
+        File.WriteAllText(Path.Combine(extensions, "extensions.json"), "[{\"identifier\":{\"id\":\"other.ext\"},\"version\":\"1.0.0\"}]");
+        File.WriteAllText(Path.Combine(emptyExtensions, "extensions.json"), "[]");
         Environment.SetEnvironmentVariable("USERPROFILE", home);
         Environment.SetEnvironmentVariable("APPDATA", Path.Combine(home, "appdata"));
         try
@@ -76,7 +80,10 @@ public class ServerTests : TrayTest
             Assert.True(System.Threading.Tasks.Task.Run(() => tray.ReloadIdeExtension()).Wait(TimeSpan.FromSeconds(90)));
             Assert.True(File.Exists(Path.Combine(extensions, "obvobex.obvobex-bridge-9.8.7", "package.json")));
             string registry = File.ReadAllText(Path.Combine(extensions, "extensions.json"));
+            Assert.StartsWith("[", registry);
+            Assert.Contains("\"id\":\"other.ext\"", registry);
             Assert.Contains("\"relativeLocation\":\"obvobex.obvobex-bridge-9.8.7\"", registry);
+            Assert.StartsWith("[{", File.ReadAllText(Path.Combine(emptyExtensions, "extensions.json")));
         }
         finally
         {
