@@ -19,19 +19,13 @@ public class DashboardWindow : Form
     // Root Folder can refill the folder column without another read.
     List<string[]> workspaces = new List<string[]>();
 
-    // Same dark theme as the Settings window
-    static readonly Color BG = Color.FromArgb(18, 20, 30);
-    static readonly Color PanelBG = Color.FromArgb(26, 29, 41);
-    static readonly Color TextMain = Color.FromArgb(226, 232, 240);
-    static readonly Color TextMuted = Color.FromArgb(148, 163, 184);
-
     public DashboardWindow(string visionRootFolder)
     {
         this.visionRootFolder = visionRootFolder;
         this.Text = "Antares - Dashboard";
         Size = new System.Drawing.Size(720, 480);
-        this.BackColor = BG;
-        this.ForeColor = TextMain;
+        this.BackColor = SettingsWindow.BG;
+        this.ForeColor = SettingsWindow.TextMain;
         StartPosition = FormStartPosition.CenterScreen;
         this.Font = new System.Drawing.Font("Segoe UI", 9);
 
@@ -41,22 +35,22 @@ public class DashboardWindow : Form
     void BuildUI()
     {
         tabs = new TabControl { Dock = DockStyle.Fill };
-        tabTasks = new TabPage("Tasks") { BackColor = BG, ForeColor = TextMain, Padding = new Padding(10) };
-        tabQuota = new TabPage("Quota") { BackColor = BG, ForeColor = TextMain, Padding = new Padding(10) };
+        tabTasks = new TabPage("Tasks") { BackColor = SettingsWindow.BG, ForeColor = SettingsWindow.TextMain, Padding = new Padding(10) };
+        tabQuota = new TabPage("Quota") { BackColor = SettingsWindow.BG, ForeColor = SettingsWindow.TextMain, Padding = new Padding(10) };
         tabs.TabPages.Add(tabTasks);
         tabs.TabPages.Add(tabQuota);
         this.Controls.Add(tabs);
 
-        lstWorkspaces = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, BackColor = PanelBG, ForeColor = TextMain, BorderStyle = BorderStyle.None };
+        lstWorkspaces = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, BackColor = SettingsWindow.PanelBG, ForeColor = SettingsWindow.TextMain, BorderStyle = BorderStyle.None };
         lstWorkspaces.Columns.Add("Workspace", 180);
         lstWorkspaces.Columns.Add("Status", 100);
         lstWorkspaces.Columns.Add("Folder", 400);
         tabTasks.Controls.Add(lstWorkspaces);
         // Added after the list so that docking places it above the list.
-        lblRoot = new Label { Dock = DockStyle.Top, Height = 30, ForeColor = TextMuted };
+        lblRoot = new Label { Dock = DockStyle.Top, Height = 30, ForeColor = SettingsWindow.TextMuted };
         tabTasks.Controls.Add(lblRoot);
 
-        lblQuota = new Label { Dock = DockStyle.Fill, ForeColor = TextMain, Font = new System.Drawing.Font("Segoe UI", 11) };
+        lblQuota = new Label { Dock = DockStyle.Fill, ForeColor = SettingsWindow.TextMain, Font = new System.Drawing.Font("Segoe UI", 11) };
         tabQuota.Controls.Add(lblQuota);
 
         FillTasks();

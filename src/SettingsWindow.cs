@@ -22,11 +22,11 @@ public class SettingsWindow : Form
     TextBox txtAntaresVisionRootFolder;
 
     // Modern Dark SaaS Theme Colors
-    static readonly Color BG = Color.FromArgb(18, 20, 30);
-    static readonly Color PanelBG = Color.FromArgb(26, 29, 41);
+    internal static readonly Color BG = Color.FromArgb(18, 20, 30);
+    internal static readonly Color PanelBG = Color.FromArgb(26, 29, 41);
     static readonly Color PanelBorder = Color.FromArgb(40, 44, 60);
-    static readonly Color TextMain = Color.FromArgb(226, 232, 240);
-    static readonly Color TextMuted = Color.FromArgb(148, 163, 184);
+    internal static readonly Color TextMain = Color.FromArgb(226, 232, 240);
+    internal static readonly Color TextMuted = Color.FromArgb(148, 163, 184);
     static readonly Color AccentBlue = Color.FromArgb(59, 130, 246);
 
     public SettingsWindow(SyvaTix parent)
