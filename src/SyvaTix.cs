@@ -1325,8 +1325,11 @@ public class SyvaTix : Form {
         
         try {
             using (var p = Process.Start(psi)) {
+                // Stderr is read alongside stdout, so many error lines cannot fill its pipe and
+                // block the script before stdout ends.
+                var errorRead = p.StandardError.ReadToEndAsync();
                 string output = p.StandardOutput.ReadToEnd();
-                string error = p.StandardError.ReadToEnd();
+                string error = errorRead.Result;
                 p.WaitForExit();
                 // A thrown error in the script, such as a missing extension source, gives a
                 // nonzero exit code and is reported from stderr. The script's output is the count

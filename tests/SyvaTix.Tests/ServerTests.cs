@@ -71,6 +71,9 @@ public class ServerTests : TrayTest
         File.WriteAllText(Path.Combine(source, "package.json"), "{\"name\":\"bridge\",\"version\":\"9.8.7\"}");
         File.WriteAllText(Path.Combine(extensions, "extensions.json"), "[{\"identifier\":{\"id\":\"other.ext\"},\"version\":\"1.0.0\"}]");
         File.WriteAllText(Path.Combine(emptyExtensions, "extensions.json"), "[]");
+        // Links to nothing fail to copy, and their errors must not fill PowerShell's error pipe.
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("sh", "-c \"for i in $(seq 1000); do ln -s missing broken$i; done\"")
+            { WorkingDirectory = source, UseShellExecute = false }).WaitForExit();
         Environment.SetEnvironmentVariable("USERPROFILE", home);
         Environment.SetEnvironmentVariable("APPDATA", Path.Combine(home, "appdata"));
         try
