@@ -1382,9 +1382,10 @@ public class SyvaTix : Form {
             return;
         }
 
-        // The mutex name uses only the user name, not the app name. Any second tray under the same
-        // user exits silently, whatever OBVOBEX_APP is set to.
-        using (var mutex = new System.Threading.Mutex(true, "Global\\SyvaTix_Mutex_" + Environment.UserName, out bool createdNew)) {
+        // The mutex name carries the same user/app identity as the exchange files, so a second tray
+        // exits silently only when OBVOBEX_APP gives it the files of one already running.
+        string appName = GetAppName();
+        using (var mutex = new System.Threading.Mutex(true, "Global\\SyvaTix_Mutex_" + Environment.UserName + (string.IsNullOrEmpty(appName) ? "" : "_" + appName), out bool createdNew)) {
             if (!createdNew) return;
             Application.Run(new SyvaTix());
         }

@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 public class StartTests : TrayTest
@@ -19,6 +22,24 @@ public class StartTests : TrayTest
             added = new StreamReader(fs).ReadToEnd();
         }
         Assert.Contains("[Tray] Tray initialized. Config: ConsoleServer=False, Log=Normal", added);
+    }
+
+    [Fact]
+    public void TrayForAnAppStartsBesideTheUsersOwnTray()
+    {
+        WriteState("{\"status\":\"Idle\"}");
+        // The mutex that the user's tray without an app name holds.
+        using (new Mutex(true, "Global\\SyvaTix_Mutex_" + Environment.UserName))
+        {
+            var thread = new Thread(() => SyvaTix.Main(new string[0]));
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            // A started tray stays in Application.Run; one that gives way returns at once.
+            Assert.False(thread.Join(5000));
+            Form tray = Application.OpenForms.OfType<SyvaTix>().Single();
+            tray.Invoke(new Action(tray.Close));
+            Assert.True(thread.Join(5000));
+        }
     }
 
     [Fact]
