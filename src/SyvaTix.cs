@@ -49,11 +49,10 @@ public class SyvaTix : Form {
     /// it reads state from. Different identities whose sums agree modulo 1000 get the same port.
     /// </summary>
     private int GetDaemonPort() {
-        string username = Environment.UserName;
         string appName = GetAppName();
-        string portIdentity = username + (string.IsNullOrEmpty(appName) ? "" : "_" + appName);
+        string portIdentity = Environment.UserName + (string.IsNullOrEmpty(appName) ? "" : "_" + appName);
         int hash = 0;
-        foreach (char c in portIdentity) hash += (int)c;
+        foreach (char c in portIdentity) hash += c;
         return 6768 + (hash % 1000);
     }
 
