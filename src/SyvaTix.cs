@@ -648,25 +648,25 @@ public class SyvaTix : Form {
             string geminiDot = (state.ContainsKey("geminiPct") && state["geminiPct"] != null) ? GetQuotaDot(Convert.ToInt32(state["geminiPct"])) : "";
             string cloudDot = (state.ContainsKey("cloudPct") && state["cloudPct"] != null) ? GetQuotaDot(Convert.ToInt32(state["cloudPct"])) : "";
 
-            string quotaStr2 = "";
-            if (geminiDot != "") quotaStr2 += " G:" + geminiDot + geminiRefreshShort;
-            if (cloudDot != "") quotaStr2 += " C:" + cloudDot + cloudRefreshShort;
+            string tooltipQuota = "";
+            if (geminiDot != "") tooltipQuota += " G:" + geminiDot + geminiRefreshShort;
+            if (cloudDot != "") tooltipQuota += " C:" + cloudDot + cloudRefreshShort;
 
             string cliStr = (cli == "Connected") ? "CLI:OK" : ((cli == "Offline") ? "CLI:Err" : "CLI:" + cli);
-            string tooltip = "Obvobex: " + status + " (" + cliStr + ") | " + user + (string.IsNullOrEmpty(quotaStr2) ? "" : " |" + quotaStr2);
+            string tooltip = "Obvobex: " + status + " (" + cliStr + ") | " + user + (string.IsNullOrEmpty(tooltipQuota) ? "" : " |" + tooltipQuota);
 
             // NotifyIcon.Text throws ArgumentException above 63 characters on .NET Framework, so
             // the tooltip is shortened in stages. The final cut keeps 60 characters plus "...",
             // exactly 63.
             if (tooltip.Length > 63) {
                 // If too long, drop the prefix and shorten step by step
-                tooltip = status + " (" + cliStr + ") | " + user + " |" + quotaStr2;
+                tooltip = status + " (" + cliStr + ") | " + user + " |" + tooltipQuota;
                 if (tooltip.Length > 63) {
                     // This stage uses the raw cli value, not the short CLI:OK/CLI:Err form.
-                    tooltip = (status + " (" + cli + ") | " + quotaStr2).Trim();
+                    tooltip = (status + " (" + cli + ") | " + tooltipQuota).Trim();
                 }
                 if (tooltip.Length > 63) {
-                    tooltip = (status + " | " + quotaStr2).Trim();
+                    tooltip = (status + " | " + tooltipQuota).Trim();
                 }
                 if (tooltip.Length > 63) {
                     tooltip = tooltip.Substring(0, 60) + "...";
